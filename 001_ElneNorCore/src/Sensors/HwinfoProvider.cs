@@ -120,8 +120,8 @@ public sealed class HwinfoProvider : ISensorProvider, IDisposable
             string group = groupIdx < groupCount ? groups[groupIdx] : "HWiNFO";
             list.Add(new SensorReading(
                 Id: $"hwinfo/{groupIdx}/{index}",
-                Caption: $"[HWiNFO] {group}",
-                Name: label,
+                HardwareName: $"[HWiNFO] {group}",
+                SensorName: label,
                 Category: category,
                 Kind: kind,
                 Value: (float)value,
@@ -142,8 +142,8 @@ public sealed class HwinfoProvider : ISensorProvider, IDisposable
             7 => SensorKind.Usage,
             _ => SensorKind.Other,
         };
-        // Only type 3 lands in Fans; every other type, including unmapped ones, goes to Sys.
-        var cat = type == 3 ? SensorCategory.Fans : SensorCategory.Sys;
+        // Only type 3 lands in Fan; every other type, including unmapped ones, goes to Sys.
+        var cat = type == 3 ? SensorCategory.Fan : SensorCategory.Sys;
         return (kind, cat);
     }
 

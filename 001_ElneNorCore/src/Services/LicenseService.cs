@@ -18,7 +18,8 @@ public sealed class LicenseService
         Invalid
     }
 
-    private const string ApiBase = "https://elnenor.example/api/license.php";
+    private static readonly string ApiBase =
+        Environment.GetEnvironmentVariable("ELNENOR_LICENSE_URL") ?? "https://elnenor.example/api/license.php";
 
     /// <summary>
     /// PUBLIC key only — used to verify licence tokens signed by the server.

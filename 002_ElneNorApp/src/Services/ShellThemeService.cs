@@ -1,4 +1,3 @@
-using ElneNor.Core.Logging;
 using WpfApplication = System.Windows.Application;
 using System.Collections.Generic;
 using System.IO;
