@@ -12,7 +12,7 @@ namespace ElneNor.App.Services;
 /// </summary>
 public sealed class WebApiService
 {
-    private const string Base = "https://overlay-hub.example/api/";
+    internal static readonly string Base = Environment.GetEnvironmentVariable("ELNENOR_HUB_URL") ?? "https://overlay-hub.example/api/";
 
     private static readonly HttpClient Http;
     private static readonly JsonSerializerOptions JsonOpts = new() { PropertyNameCaseInsensitive = true };
