@@ -27,6 +27,8 @@ public sealed partial class LocalServer : IDisposable
     /// <summary>Each area's Map* method, called once at construction.</summary>
     private void MapAll()
     {
+        MapHub();
+        MapSite();
     }
 
     /// <summary>Routes a path (without the leading slash, e.g. "api/license.php/validate").</summary>
