@@ -20,6 +20,7 @@ internal static class TestServer
     internal static void Init()
     {
         var root = Directory.CreateTempSubdirectory("elnenor-app-tests-").FullName;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(root, true); } catch { } };
         foreach (var name in new[] { "HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME", "TMPDIR" })
             Environment.SetEnvironmentVariable(name, Directory.CreateDirectory(Path.Combine(root, name.ToLowerInvariant())).FullName);
         DataDir = Path.Combine(root, "server");
