@@ -132,7 +132,7 @@ public partial class DesignerWindow
             _dirty = false;
 
             if (applyToGame && System.Windows.Application.Current is App app)
-                app.ApplyEditorLayout(_profile.Layout, _loadedOverlayFile, persist: true);
+                app.ApplyEditorLayout(_profile.Layout, _loadedOverlayFile, updateProfile: true);
 
             SavedText.Text = L("Loaded") + " '" + name + "' ✓";
         }

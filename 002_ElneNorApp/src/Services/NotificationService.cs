@@ -19,6 +19,7 @@ public sealed class NotificationService
 
     private readonly HashSet<int> _read = [];
     private string? _readRelease;
+    private readonly List<AppNotification> _local = [];
 
     /// <summary>Newest first.</summary>
     public IReadOnlyList<AppNotification> Items { get; private set; } = [];
@@ -40,6 +41,14 @@ public sealed class NotificationService
         Changed?.Invoke();
     }
 
+    /// <summary>A notification from the app itself (e.g. a session log summary); feed checks keep it.</summary>
+    public void Add(AppNotification notification)
+    {
+        _local.Insert(0, notification);
+        Items = [notification, .. Items];
+        Changed?.Invoke();
+    }
+
     public async Task CheckAsync(CancellationToken ct = default)
     {
         Feed? feed;
@@ -57,7 +66,7 @@ public sealed class NotificationService
                 Read = feed.Release.Version == _readRelease,
             });
         foreach (var n in feed.Notifications.OrderByDescending(n => n.When)) { n.Read = _read.Contains(n.Id); items.Add(n); }
-        Items = items;
+        Items = [.. _local, .. items];
         Changed?.Invoke();
 
         if (feed.Release != null && feed.Release.Version != Release?.Version)
