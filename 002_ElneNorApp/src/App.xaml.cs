@@ -1,4 +1,7 @@
+using System.IO;
 using System.Windows;
+using ElneNor.Core.Services;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace ElneNor.App;
 
@@ -6,4 +9,39 @@ public partial class App : Application
 {
     /// <summary>One shared instance of each service the pages and windows resolve.</summary>
     public static IServiceProvider Services { get; private set; } = null!;
+
+    /// <summary>Per-process overlay rules, kept in step with the injection list.</summary>
+    public OverlayProfileService? OverlayProfiles { get; private set; }
+
+    /// <summary>
+    /// Turns the injection mode and list into overlay rules: whitelist shows only enabled entries,
+    /// blacklist hides enabled entries, global shows every process. Rules of processes no longer
+    /// listed fall back to the default.
+    /// </summary>
+    public void ApplyInjectionProfiles()
+    {
+        if (OverlayProfiles is not { } rules) return;
+        var settings = Services.GetRequiredService<SettingsService>().Current;
+        var mode = string.IsNullOrWhiteSpace(settings.InjectionMode) ? "global" : settings.InjectionMode;
+        rules.DefaultShow = mode != "whitelist";
+        var listed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var entry in settings.AppProfiles)
+        {
+            var process = entry.Process.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? entry.Process : entry.Process + ".exe";
+            listed.Add(process);
+            rules.SetRule(process, mode switch { "whitelist" => entry.Enabled, "blacklist" => !entry.Enabled, _ => true });
+        }
+        foreach (var file in Directory.GetFiles(rules.FolderPath, "*.cfg"))
+        {
+            var process = Path.GetFileNameWithoutExtension(file);
+            if (!listed.Contains(process)) rules.SetRule(process, rules.DefaultShow);
+        }
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        Services?.GetService<SensorEngine>()?.Dispose();
+        OverlayProfiles?.Dispose();
+        base.OnExit(e);
+    }
 }
