@@ -1,5 +1,8 @@
 using System.IO;
 using System.Windows;
+using ElneNor.App.Services;
+using ElneNor.App.Views;
+using ElneNor.Core.Sensors;
 using ElneNor.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -12,6 +15,52 @@ public partial class App : Application
 
     /// <summary>Per-process overlay rules, kept in step with the injection list.</summary>
     public OverlayProfileService? OverlayProfiles { get; private set; }
+
+    protected override async void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        Services = new ServiceCollection()
+            .AddSingleton<SettingsService>()
+            .AddSingleton<LicenseService>()
+            .AddSingleton<SensorEngine>()
+            .AddSingleton<ProfileService>()
+            .AddSingleton<LocalizationService>()
+            .AddSingleton<WebApiService>()
+            .AddSingleton<GameDetector>()
+            .BuildServiceProvider();
+
+        var settings = Services.GetRequiredService<SettingsService>().Current;
+        ShellThemeService.ApplyCode(settings.Theme, settings.CustomThemeAccent, settings.CustomThemeBackground);
+        Services.GetRequiredService<LocalizationService>().Start();
+
+        // Licence gate: the program goes on only with an activated licence.
+        var license = Services.GetRequiredService<LicenseService>();
+        await license.InitializeAsync();
+        while (!license.IsLicensed)
+        {
+            var activation = new ActivationWindow();
+            activation.ShowDialog();
+            if (!activation.Proceed) { Shutdown(); return; }
+        }
+
+        var engine = Services.GetRequiredService<SensorEngine>();
+        var detector = Services.GetRequiredService<GameDetector>();
+        engine.AddProvider(new LibreHardwareProvider());
+        engine.AddProvider(new HwinfoProvider());
+        engine.AddProvider(new AfterburnerSharedMemoryProvider());
+        engine.AddProvider(new PresentMonProvider(detector));
+        engine.AddProvider(new InGameFpsProvider(detector));
+        foreach (var plugin in PluginLoader.LoadAll(out _)) engine.AddProvider(plugin);
+        engine.Start();
+
+        OverlayProfiles = new OverlayProfileService();
+        ApplyInjectionProfiles();
+
+        var main = new MainWindow();
+        main.Closed += (_, _) => Shutdown();
+        MainWindow = main;
+        main.Show();
+    }
 
     /// <summary>
     /// Turns the injection mode and list into overlay rules: whitelist shows only enabled entries,

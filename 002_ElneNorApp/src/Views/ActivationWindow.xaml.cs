@@ -62,6 +62,7 @@ namespace ElneNor.App.Views
                 StatusText.Foreground = (Brush)FindResource("Accent");
                 Proceed = true;
                 await Task.Delay(700);
+                if (!IsVisible) return; // StateChanged already closed it (CompleteWebsiteActivation)
                 DialogResult = true;
                 Close();
             }

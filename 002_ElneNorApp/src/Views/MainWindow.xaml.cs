@@ -1,0 +1,71 @@
+using System.Windows;
+using System.Windows.Controls;
+using ElneNor.App.Services;
+using ElneNor.App.Views.Pages;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ElneNor.App.Views;
+
+/// <summary>
+/// The shell: a sidebar of page keys, the page host and the notification bell.
+/// </summary>
+public partial class MainWindow : Window
+{
+    private readonly NotificationService _notes = new();
+    private readonly UpdateService _updates = new();
+    private readonly NotificationPanel _bell;
+    private string _current = "";
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        _bell = new NotificationPanel(BellBtn, _notes, this)
+        {
+            NavigateRequested = Navigate,
+            UpdateRequested = () => Navigate("Home")
+        };
+        _notes.Changed += () => Dispatcher.BeginInvoke(RefreshBell);
+        Loaded += async (_, _) => await _notes.CheckAsync();
+        Navigate("Home");
+    }
+
+    /// <summary>The page for each key the sidebar and the pages send; a key without a page in the tree shows a placeholder.</summary>
+    private UserControl CreatePage(string key) => key switch
+    {
+        "Home" => CreateHome(),
+        "Overlays" => new PlaceholderPage("Marketplace", "Browse and download overlays.", "4"),
+        "MyOverlays" => new PlaceholderPage("My Overlays", "Overlays downloaded to this PC.", "7"),
+        "Downloads" => new PlaceholderPage("Downloads", "Overlay downloads and their progress.", "7"),
+        "Editor" => new PlaceholderPage("Overlay Editor", "Create and edit overlays.", "7"),
+        "Hardware" => new PlaceholderPage("Hardware", "Live readings of this PC's sensors.", "4"),
+        "Games" => new PlaceholderPage("Detected Games", "Games found on this PC.", "4"),
+        "AppProfiles" => new AppProfilesPage(),
+        "About" => new AboutPage(),
+        _ => new PlaceholderPage(key, "This page is not in this version.", "a later one")
+    };
+
+    private HomePage CreateHome()
+    {
+        var home = new HomePage(App.Services.GetRequiredService<WebApiService>()) { NavigateRequested = Navigate };
+        home.AttachUpdates(_notes, _updates);
+        return home;
+    }
+
+    public void Navigate(string key)
+    {
+        _current = key;
+        PageHost.Content = CreatePage(key);
+        foreach (var item in Nav.Children.OfType<RadioButton>())
+            if (Equals(item.Tag, key)) item.IsChecked = true;
+    }
+
+    private void OnNavChecked(object sender, RoutedEventArgs e)
+    {
+        if (sender is RadioButton { Tag: string key } && key != _current) Navigate(key);
+    }
+
+    private void OnBellClick(object sender, RoutedEventArgs e) => _bell.Toggle();
+
+    private void RefreshBell() =>
+        BellDot.Visibility = _notes.Items.Any(n => !n.Read) ? Visibility.Visible : Visibility.Collapsed;
+}
