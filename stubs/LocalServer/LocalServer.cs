@@ -27,6 +27,7 @@ public sealed partial class LocalServer : IDisposable
     /// <summary>Each area's Map* method, called once at construction.</summary>
     private void MapAll()
     {
+        MapCatalog();
     }
 
     /// <summary>Routes a path (without the leading slash, e.g. "api/license.php/validate").</summary>

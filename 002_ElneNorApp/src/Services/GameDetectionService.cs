@@ -22,7 +22,8 @@ public sealed class GameDetectionService
         "helper", "service", "benchmark", "config", "unitycrashhandler", "easyanticheat", "beservice",
         "vc_redist"
     };
-    private const string CatalogUrl = "https://catalog.example/api/supported-games.php";
+    private static readonly string CatalogUrl =
+        Environment.GetEnvironmentVariable("ELNENOR_CATALOG_URL") ?? "https://catalog.example/api/supported-games.php";
     private readonly string _root;
     private readonly string _catalogCache;
     private readonly string _gamesCache;
