@@ -142,7 +142,7 @@ public partial class HardwarePage : UserControl
     // ----- fans (up to 4 rows) -----
     private void BuildFans(IReadOnlyList<SensorReading> r)
     {
-        var fans = r.Where(x => x.Kind == SensorKind.Fan).Take(4).ToList();
+        var fans = r.Where(x => x.Kind == SensorKind.FanRpm).Take(4).ToList();
         FanRows.Children.Clear();
         if (fans.Count == 0) { FanRows.Children.Add(MiniRow("Fans", "Not reported")); return; }
         float max = Math.Max(1, fans.Max(f => f.Value));
