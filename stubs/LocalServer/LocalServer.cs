@@ -29,6 +29,8 @@ public sealed partial class LocalServer : IDisposable
     {
         MapLicense();
         MapCatalog();
+        MapHub();
+        MapSite();
     }
 
     /// <summary>Routes a path (without the leading slash, e.g. "api/license.php/validate").</summary>
