@@ -28,6 +28,7 @@ public sealed partial class LocalServer : IDisposable
     private void MapAll()
     {
         MapLicense();
+        MapCatalog();
         MapHub();
         MapSite();
     }

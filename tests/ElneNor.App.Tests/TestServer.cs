@@ -36,6 +36,7 @@ internal static class TestServer
         Environment.SetEnvironmentVariable("ELNENOR_DASHBOARD_URL", server.Prefix + "api/app-dashboard.php");
         Environment.SetEnvironmentVariable("ELNENOR_MARKETPLACE_URL", server.Prefix + "api/app-marketplace.php");
         Environment.SetEnvironmentVariable("ELNENOR_UPDATE_URL", server.Prefix + "api/app-update.php");
+        Environment.SetEnvironmentVariable("ELNENOR_CATALOG_URL", server.Prefix + "api/supported-games.php");
     }
 
     private static void Write(string relative, object content)
