@@ -98,7 +98,7 @@ public partial class MyOverlaysPage : UserControl
         if (_api == null) return;
         try
         {
-            var page = await _api.GetOverlaysAsync(1, 60, sortBy: "recent");
+            var page = await _api.GetOverlaysAsync(1, 60, sort: "recent");
             if (page == null) return;
             foreach (var vm in _all.ToList())
             {
