@@ -39,6 +39,7 @@ public class MyOverlaysTests
 
         vm.Merge(new LocalOverlayVm(Path.GetDirectoryName(copy)!));
         Assert.True(vm.HasLayout);
+        Assert.Equal("Neon HUD (copy)", vm.Name);
         Assert.Equal(Path.Combine(copy, "neon.fpsv.json"), vm.LayoutPath);
         Assert.Equal(5, vm.SizeBytes);
         Assert.Equal(2, vm.AllFolders.Count);

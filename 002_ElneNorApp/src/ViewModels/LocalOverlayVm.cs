@@ -33,8 +33,8 @@ public sealed class LocalOverlayVm : INotifyPropertyChanged
     }
 
     /// <summary>Folder name; the designer resolves it under the overlays root.</summary>
-    public string Name { get; }
-    public string FolderPath { get; }
+    public string Name { get; private set; }
+    public string FolderPath { get; private set; }
     public IReadOnlyList<string> AllFolders => _folders;
     public DateTime Installed { get; private set; }
     public long SizeBytes { get; private set; }
@@ -55,13 +55,19 @@ public sealed class LocalOverlayVm : INotifyPropertyChanged
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
-    /// <summary>Folds a duplicate download of the same overlay into this card.</summary>
+    /// <summary>Folds a duplicate download of the same overlay into this card; the card
+    /// then names the folder that holds a layout, so Edit and Set default open the same one.</summary>
     public void Merge(LocalOverlayVm other)
     {
         _folders.AddRange(other._folders);
         SizeBytes += other.SizeBytes;
         if (other.Installed > Installed) Installed = other.Installed;
-        LayoutPath ??= other.LayoutPath;
+        if (LayoutPath == null && other.LayoutPath != null)
+        {
+            Name = other.Name;
+            FolderPath = other.FolderPath;
+            LayoutPath = other.LayoutPath;
+        }
     }
 
     /// <summary>The marketplace thumbnail; it wins over the overlay's own first image.</summary>
