@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using ElneNor.App.Fonts;
 using ElneNor.App.Overlay;
 using ElneNor.Core.Models;
 using ElneNor.Core.Services;
@@ -266,9 +265,9 @@ public partial class DesignerWindow : Window
     private void RefreshBlock(WidgetConfig w)
     {
         if (!_blocks.TryGetValue(w.Id, out var old)) return;
-        int z = DesignCanvas.Children.IndexOf(old.Box);
-        old.Widget.Stop?.Invoke();
-        DesignCanvas.Children.Remove(old.Box);
+        int z = DesignCanvas.Children.IndexOf(old.Block);
+        old.Built.Stop?.Invoke();
+        DesignCanvas.Children.Remove(old.Block);
         _blocks.Remove(w.Id);
 
         var built = WidgetFactory.Build(w, _profile.Layout.FontFamily, _profile.Layout.FontAsset);
@@ -428,7 +427,7 @@ public partial class DesignerWindow : Window
             if (Primary != null && _dragStartPos.TryGetValue(Primary.Id, out var startPos)
                 && _blocks.TryGetValue(Primary.Id, out var pb))
             {
-                double w = pb.Box.ActualWidth, h = pb.Box.ActualHeight;
+                double w = pb.Block.ActualWidth, h = pb.Block.ActualHeight;
                 double left0 = startPos.X + dx, top0 = startPos.Y + dy;
                 double[] mx = { left0, left0 + w / 2, left0 + w };
                 double[] my = { top0, top0 + h / 2, top0 + h };
@@ -439,7 +438,7 @@ public partial class DesignerWindow : Window
                 foreach (var wc in _profile.Layout.Widgets)
                 {
                     if (_selection.Contains(wc) || !_blocks.TryGetValue(wc.Id, out var pbb)) continue;
-                    double bw = pbb.Box.ActualWidth, bh = pbb.Box.ActualHeight;
+                    double bw = pbb.Block.ActualWidth, bh = pbb.Block.ActualHeight;
                     double[] ox = { wc.X, wc.X + bw / 2, wc.X + bw };
                     double[] oy = { wc.Y, wc.Y + bh / 2, wc.Y + bh };
                     foreach (double m in mx)
@@ -463,7 +462,7 @@ public partial class DesignerWindow : Window
                 if (!_dragStartPos.TryGetValue(wc.Id, out var s0)) continue;
                 wc.X = Math.Max(0, Math.Round((s0.X + dx) / 1) * 1);
                 wc.Y = Math.Max(0, Math.Round((s0.Y + dy) / 1) * 1);
-                var box = _blocks[wc.Id].Box;
+                var box = _blocks[wc.Id].Block;
                 Canvas.SetLeft(box, wc.X);
                 Canvas.SetTop(box, wc.Y);
             }

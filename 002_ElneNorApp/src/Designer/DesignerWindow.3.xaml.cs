@@ -496,7 +496,7 @@ public partial class DesignerWindow : Window
             foreach (var w in _selection)
             {
                 w.FontFamily = font;
-                w.FontAsset = FontSyncService.ResolveCachedAsset(font);
+                w.FontAsset = FontSyncService.ResolveCachedAsset(font, null, null);
                 w.FontAssetHash = "";
             }
             foreach (var w in _selection)
@@ -508,7 +508,7 @@ public partial class DesignerWindow : Window
         else
         {
             _profile.Layout.FontFamily = font;
-            _profile.Layout.FontAsset = FontSyncService.ResolveCachedAsset(font);
+            _profile.Layout.FontAsset = FontSyncService.ResolveCachedAsset(font, null, null);
             _profile.Layout.FontAssetHash = "";
             RebuildCanvas();
         }

@@ -37,7 +37,7 @@ public partial class DesignerWindow : Window
         FontSyncService.FontsAvailable -= OnSyncedFontsAvailable;
         _engine.SnapshotUpdated -= OnSnapshot;
         _localization.LanguageChanged -= OnLanguageChanged;
-        foreach (var b in _blocks.Values) b.Item2.Stop?.Invoke();   // widget timers/media — no leaks
+        foreach (var b in _blocks.Values) b.Built.Stop?.Invoke();   // widget timers/media — no leaks
     }
     void OnDataChanged(object s, EventArgs e) { if (_dirty) AutoSave(); }
 

@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using ElneNor.App.Children;
 using ElneNor.App.Overlay;
 using ElneNor.App.Services;
 using ElneNor.Core.Models;
@@ -239,7 +238,7 @@ public partial class DesignerWindow
 
     private void OnMenuDataSources(object s, RoutedEventArgs e)
     {
-        var win = new DataSourcesWindow(editorMode: true) { Owner = this };
+        var win = new DataSourcesWindow(selectMode: true) { Owner = this };
         win.ShowDialog();
         if (win.Changed)
         {
@@ -343,8 +342,8 @@ public partial class DesignerWindow
         foreach (var cfg in _selection)
             if (_blocks.TryGetValue(cfg.Id, out var b))
             {
-                b.block.UpdateLayout();
-                list.Add((cfg, b.block.ActualWidth, b.block.ActualHeight));
+                b.Block.UpdateLayout();
+                list.Add((cfg, b.Block.ActualWidth, b.Block.ActualHeight));
             }
         return list;
     }
@@ -358,8 +357,8 @@ public partial class DesignerWindow
         foreach (var (cfg, _, _) in items)
             if (_blocks.TryGetValue(cfg.Id, out var b))
             {
-                Canvas.SetLeft(b.block, cfg.X);
-                Canvas.SetTop(b.block, cfg.Y);
+                Canvas.SetLeft(b.Block, cfg.X);
+                Canvas.SetTop(b.Block, cfg.Y);
             }
         PlaceGrip();
     }

@@ -1,11 +1,16 @@
 using System.Runtime.InteropServices;
 using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Threading;
 using ElneNor.Core.Models;
 using ElneNor.Core.Services;
 using ElneNor.App.Overlay;
 using ElneNor.App.Services;
+using Microsoft.Extensions.DependencyInjection;
 namespace ElneNor.App.Designer;
 
 public partial class DesignerWindow : Window
@@ -20,7 +25,7 @@ public partial class DesignerWindow : Window
     private readonly LocalizationService _localization;
     private readonly SettingsService _settings;
     private readonly GameProfile _profile;
-    private readonly Dictionary<string, (Border, WidgetFactory.BuiltWidget)> _blocks = new();
+    private readonly Dictionary<string, (Border Block, WidgetFactory.BuiltWidget Built)> _blocks = new();
     private readonly HashSet<WidgetConfig> _selection = new();
     private readonly List<WidgetConfig> _clipboard = new();
     private bool _loadingProps, _draggingWidgets;
@@ -46,8 +51,8 @@ public partial class DesignerWindow : Window
     private bool _lightingEnabled;
     private string _layerFilter = "";
     private TextBox? _inlineEditor;
-    private readonly Dictionary<string, (double, double, double)> _resizeStart = new();
-    private readonly Dictionary<string, (double, double)> _extentResizeStart = new();
+    private readonly Dictionary<string, (double w, double h, double fs)> _resizeStart = new();
+    private readonly Dictionary<string, (double w0, double h0)> _extentResizeStart = new();
 
     [DllImport("user32.dll", EntryPoint = "MonitorFromWindow")]
     private static extern nint MonitorFromWindow(nint hwnd, int flags);
@@ -72,7 +77,7 @@ public partial class DesignerWindow : Window
         double w = _screenW, h = _screenH;
         foreach (var built in _blocks.Values)
         {
-            var child = built.Item1;
+            var child = built.Block;
             child.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             double cw = Math.Max(child.ActualWidth, child.DesiredSize.Width);
             double ch = Math.Max(child.ActualHeight, child.DesiredSize.Height);
@@ -189,7 +194,7 @@ public partial class DesignerWindow : Window
         if (_activeWindow is { IsLoaded: true } existing)
         {
             if (!string.IsNullOrWhiteSpace(downloadedOverlayName))
-                existing.LoadDownloadedOverlay(downloadedOverlayName, forceSaveCurrent: true);
+                existing.LoadDownloadedOverlay(downloadedOverlayName, applyToGame: true);
             else if (!existing._dirty)
                 existing.LoadActiveOverlayFromApp();
             existing.EnsureLiveOverlayWired();
@@ -206,7 +211,7 @@ public partial class DesignerWindow : Window
         if (owner != null && owner.IsVisible) window.Owner = owner;
         window.EnsureLiveOverlayWired();
         if (!string.IsNullOrWhiteSpace(downloadedOverlayName))
-            window.LoadDownloadedOverlay(downloadedOverlayName, forceSaveCurrent: true);
+            window.LoadDownloadedOverlay(downloadedOverlayName, applyToGame: true);
         else
             window.LoadActiveOverlayFromApp();
         window.Show();
@@ -292,7 +297,7 @@ public partial class DesignerWindow : Window
             FontSyncService.FontsAvailable -= OnSyncedFontsAvailable;
             _engine.SnapshotUpdated -= OnSnapshot;
             _localization.LanguageChanged -= OnLanguageChanged;
-            foreach (var b in _blocks.Values) b.Item2.Stop?.Invoke();
+            foreach (var b in _blocks.Values) b.Built.Stop?.Invoke();
         };
         Closing += OnWindowClosing;
 

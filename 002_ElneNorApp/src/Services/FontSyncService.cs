@@ -147,7 +147,7 @@ public static class FontSyncService
                 if (loaded) PublishAvailable();
                 if (!configured) { SetStatus("Auto Font Sync is off. Bundled and cached fonts still work."); return; }
                 if (missing.Count == 0) { SetStatus("Required fonts are available."); return; }
-                var config = File.Exists(ConfigurationPath) ? JsonSerializer.Deserialize<Configuration>(File.ReadAllText(ConfigurationPath), Json) : new Configuration { CatalogUrl = "https://elnenor.example/api/app-fonts.php", AllowedDownloadHosts = ["elnenor.example"] };
+                var config = File.Exists(ConfigurationPath) ? JsonSerializer.Deserialize<Configuration>(File.ReadAllText(ConfigurationPath), Json) : new Configuration { CatalogUrl = Environment.GetEnvironmentVariable("ELNENOR_FONTS_URL") ?? "https://elnenor.example/api/app-fonts.php", AllowedDownloadHosts = ["elnenor.example"] };
                 if (config is null || !Https(config.CatalogUrl, out var catalogUri)) { SetStatus("Font server is not connected yet. Bundled and cached fonts still work."); return; }
                 var catalog = JsonSerializer.Deserialize<Catalog>(await ReadLimitedAsync(catalogUri, 2 * 1024 * 1024), Json);
                 if (catalog?.Version != 1 || catalog.Fonts is null) throw new InvalidDataException();
