@@ -28,6 +28,8 @@ public sealed partial class LocalServer : IDisposable
     private void MapAll()
     {
         MapLicense();
+        MapHub();
+        MapSite();
     }
 
     /// <summary>Routes a path (without the leading slash, e.g. "api/license.php/validate").</summary>
