@@ -27,6 +27,7 @@ public partial class App : Application
             .AddSingleton<LocalizationService>()
             .AddSingleton<WebApiService>()
             .AddSingleton<GameDetector>()
+            .AddSingleton<NotificationService>()
             .BuildServiceProvider();
 
         var settings = Services.GetRequiredService<SettingsService>().Current;
@@ -60,6 +61,7 @@ public partial class App : Application
         main.Closed += (_, _) => Shutdown();
         MainWindow = main;
         main.Show();
+        StartOverlay();
     }
 
     /// <summary>

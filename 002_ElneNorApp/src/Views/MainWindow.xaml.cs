@@ -11,7 +11,7 @@ namespace ElneNor.App.Views;
 /// </summary>
 public partial class MainWindow : Window
 {
-    private readonly NotificationService _notes = new();
+    private readonly NotificationService _notes = App.Services.GetRequiredService<NotificationService>();
     private readonly UpdateService _updates = new();
     private readonly NotificationPanel _bell;
     private string _current = "";
