@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using ElneNor.App.Services;
 using ElneNor.Core.Models;
 using ElneNor.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
@@ -33,6 +34,7 @@ public partial class OverlayWindow : Window
         Writer.SetDemoWatermark(_license.IsDemoLicense);
         _license.StateChanged += OnLicenseChanged;
         _engine.SnapshotUpdated += OnSnapshot;
+        FontSyncService.FontsAvailable += OnFontsAvailable;
         _gameTimer.Tick += (_, _) => TrackGame();
         _gameTimer.Start();
         Writer.Start();
@@ -40,6 +42,7 @@ public partial class OverlayWindow : Window
         {
             _license.StateChanged -= OnLicenseChanged;
             _engine.SnapshotUpdated -= OnSnapshot;
+            FontSyncService.FontsAvailable -= OnFontsAvailable;
             _gameTimer.Stop();
             ClearWidgets();
             Writer.Dispose();
@@ -50,6 +53,7 @@ public partial class OverlayWindow : Window
     {
         ClearWidgets();
         CurrentLayout = layout;
+        FontSyncService.Request(layout);
         Brush? background = null;
         if (layout.ShowBackground)
         {
@@ -97,6 +101,9 @@ public partial class OverlayWindow : Window
     // Raised on the engine's polling thread.
     private void OnSnapshot(IReadOnlyList<SensorReading> readings) =>
         Dispatcher.BeginInvoke(() => { foreach (var b in _built) b.Update(readings); });
+
+    // Fonts the layout needs arrived in the cache: build it again with them.
+    private void OnFontsAvailable() => ShowLayout(CurrentLayout);
 
     private void OnLicenseChanged() =>
         Dispatcher.BeginInvoke(() => Writer.SetDemoWatermark(_license.IsDemoLicense));

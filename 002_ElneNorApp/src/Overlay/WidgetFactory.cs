@@ -7,6 +7,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
+using ElneNor.App.Services;
 using ElneNor.Core.Models;
 using ElneNor.Core.Services;
 
@@ -326,13 +327,15 @@ public static class WidgetFactory
 
     /// <summary>
     /// The widget's own family wins; a widget without one uses the layout's family and font file.
-    /// A font file that exists is loaded directly, so bundled and synced fonts need no install.
+    /// The font file comes from the font cache when synced, so bundled and synced fonts need no install.
     /// </summary>
     private static FontFamily ResolveFont(WidgetConfig w, string layoutFamily, string layoutAsset)
     {
         bool own = !string.IsNullOrWhiteSpace(w.FontFamily);
         var family = own ? w.FontFamily : string.IsNullOrWhiteSpace(layoutFamily) ? "Consolas" : layoutFamily;
-        var asset = !own && string.IsNullOrWhiteSpace(w.FontAsset) ? layoutAsset : w.FontAsset;
+        var asset = !own && string.IsNullOrWhiteSpace(w.FontAsset)
+            ? FontSyncService.ResolveCachedAsset(family, layoutAsset, null)
+            : FontSyncService.ResolveCachedAsset(family, w.FontAsset, w.FontAssetHash);
         try
         {
             if (!string.IsNullOrWhiteSpace(asset) && File.Exists(asset))
