@@ -27,6 +27,7 @@ public partial class App : Application
             .AddSingleton<LocalizationService>()
             .AddSingleton<WebApiService>()
             .AddSingleton<GameDetector>()
+            .AddSingleton<GameDetectionService>()
             .BuildServiceProvider();
 
         var settings = Services.GetRequiredService<SettingsService>().Current;
