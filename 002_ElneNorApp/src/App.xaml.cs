@@ -23,11 +23,11 @@ public partial class App : Application
             .AddSingleton<SettingsService>()
             .AddSingleton<LicenseService>()
             .AddSingleton<SensorEngine>()
+            .AddSingleton<GameDetectionService>()
             .AddSingleton<ProfileService>()
             .AddSingleton<LocalizationService>()
             .AddSingleton<WebApiService>()
             .AddSingleton<GameDetector>()
-            .AddSingleton<GameDetectionService>()
             .BuildServiceProvider();
 
         var settings = Services.GetRequiredService<SettingsService>().Current;
