@@ -23,6 +23,7 @@ public partial class App : Application
             .AddSingleton<SettingsService>()
             .AddSingleton<LicenseService>()
             .AddSingleton<SensorEngine>()
+            .AddSingleton<GameDetectionService>()
             .AddSingleton<ProfileService>()
             .AddSingleton<LocalizationService>()
             .AddSingleton<WebApiService>()
