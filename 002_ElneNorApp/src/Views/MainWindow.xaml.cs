@@ -33,9 +33,9 @@ public partial class MainWindow : Window
     private UserControl CreatePage(string key) => key switch
     {
         "Home" => CreateHome(),
-        "Overlays" => new PlaceholderPage("Marketplace", "Browse and download overlays.", "4"),
+        "Overlays" => new MarketplacePage(App.Services.GetRequiredService<WebApiService>()) { NavigateRequested = Navigate },
         "MyOverlays" => new PlaceholderPage("My Overlays", "Overlays downloaded to this PC.", "7"),
-        "Downloads" => new PlaceholderPage("Downloads", "Overlay downloads and their progress.", "7"),
+        "Downloads" => new DownloadsPage { NavigateRequested = Navigate },
         "Editor" => new PlaceholderPage("Overlay Editor", "Create and edit overlays.", "7"),
         "Hardware" => new PlaceholderPage("Hardware", "Live readings of this PC's sensors.", "4"),
         "Games" => new PlaceholderPage("Detected Games", "Games found on this PC.", "4"),
