@@ -23,10 +23,12 @@ public partial class App : Application
             .AddSingleton<SettingsService>()
             .AddSingleton<LicenseService>()
             .AddSingleton<SensorEngine>()
+            .AddSingleton<GameDetectionService>()
             .AddSingleton<ProfileService>()
             .AddSingleton<LocalizationService>()
             .AddSingleton<WebApiService>()
             .AddSingleton<GameDetector>()
+            .AddSingleton<NotificationService>()
             .BuildServiceProvider();
 
         var settings = Services.GetRequiredService<SettingsService>().Current;
@@ -60,6 +62,7 @@ public partial class App : Application
         main.Closed += (_, _) => Shutdown();
         MainWindow = main;
         main.Show();
+        StartOverlay();
     }
 
     /// <summary>
