@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using ElneNor.App.Services;
 using ElneNor.App.Views.Pages;
+using ElneNor.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ElneNor.App.Views;
@@ -37,8 +38,8 @@ public partial class MainWindow : Window
         "MyOverlays" => new PlaceholderPage("My Overlays", "Overlays downloaded to this PC.", "7"),
         "Downloads" => new DownloadsPage { NavigateRequested = Navigate },
         "Editor" => new PlaceholderPage("Overlay Editor", "Create and edit overlays.", "7"),
-        "Hardware" => new PlaceholderPage("Hardware", "Live readings of this PC's sensors.", "4"),
-        "Games" => new PlaceholderPage("Detected Games", "Games found on this PC.", "4"),
+        "Hardware" => new HardwarePage(App.Services.GetRequiredService<SensorEngine>()),
+        "Games" => new DetectedGamesPage(App.Services.GetRequiredService<GameDetectionService>(), App.Services.GetRequiredService<LocalizationService>()),
         "AppProfiles" => new AppProfilesPage(),
         "About" => new AboutPage(),
         _ => new PlaceholderPage(key, "This page is not in this version.", "a later one")
