@@ -35,9 +35,9 @@ public partial class MainWindow : Window
     {
         "Home" => CreateHome(),
         "Overlays" => new MarketplacePage(App.Services.GetRequiredService<WebApiService>()) { NavigateRequested = Navigate },
-        "MyOverlays" => new PlaceholderPage("My Overlays", "Overlays downloaded to this PC.", "7"),
+        "MyOverlays" => new MyOverlaysPage(App.Services.GetRequiredService<WebApiService>()) { NavigateRequested = Navigate },
         "Downloads" => new DownloadsPage { NavigateRequested = Navigate },
-        "Editor" => new PlaceholderPage("Overlay Editor", "Create and edit overlays.", "7"),
+        "Editor" => new EditorPage { NavigateRequested = Navigate },
         "Hardware" => new HardwarePage(App.Services.GetRequiredService<SensorEngine>()),
         "Games" => new DetectedGamesPage(App.Services.GetRequiredService<GameDetectionService>(), App.Services.GetRequiredService<LocalizationService>()),
         "AppProfiles" => new AppProfilesPage(),
