@@ -93,9 +93,9 @@ public partial class App
         var profile = profiles.Get(OverlayRef?.CurrentGame ?? "Global");
         profile.Layout = layout;
         profiles.Save(profile);
-        if (overlayFile is null) return;
+        // A layout without a file is started from the profile next time.
         var settings = Services.GetRequiredService<SettingsService>();
-        settings.Current.LastActiveOverlayFile = overlayFile;
+        settings.Current.LastActiveOverlayFile = overlayFile ?? "";
         settings.Save();
     }
 

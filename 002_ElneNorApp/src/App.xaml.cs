@@ -55,8 +55,8 @@ public partial class App : Application
         foreach (var plugin in PluginLoader.LoadAll(out _)) engine.AddProvider(plugin);
         engine.Start();
 
-        OverlayProfiles = new OverlayProfileService();
-        ApplyInjectionProfiles();
+        // The rules folder sits beside the program and may not be writable, as AppProfilesPage allows for.
+        try { OverlayProfiles = new OverlayProfileService(); ApplyInjectionProfiles(); } catch { }
 
         var main = new MainWindow();
         main.Closed += (_, _) => Shutdown();
