@@ -2,7 +2,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using ElneNor.App.Services;
 
 namespace ElneNor.App.Controls;
@@ -48,16 +47,7 @@ public sealed class IconSlot : Border
         if (_slot.Length == 0 || theme == null) return;
         var path = Path.Combine(theme.Folder, Path.GetFileName(_slot + ".png"));
         if (!File.Exists(path)) return;
-        try
-        {
-            var image = new BitmapImage();
-            image.BeginInit();
-            image.CacheOption = BitmapCacheOption.OnLoad;
-            image.UriSource = new Uri(path, UriKind.Absolute);
-            image.EndInit();
-            image.Freeze();
-            _image.Source = image;
-        }
+        try { _image.Source = ShellThemeService.DecodeCached(path); }
         catch { }
     }
 }

@@ -226,7 +226,7 @@ public static class ShellThemeService
     }
 
     // Cache + freeze decoded backgrounds so they're decoded once. Keyed by absolute path.
-    private static BitmapImage DecodeCached(string path)
+    internal static BitmapImage DecodeCached(string path)
     {
         if (_imageCache.TryGetValue(path, out var cached)) return cached;
         var image = new BitmapImage();
