@@ -41,7 +41,7 @@ public partial class App
         vulkan.Status += text => Services.GetRequiredService<NotificationService>().Add(new AppNotification { Title = "Vulkan layer", Subtitle = text });
         if (settings.AutoInjectOverlay) vulkan.Sync(); else vulkan.Unregister();
 
-        Hotkey(settings.OverlayKey, () => OverlayRef?.Writer.SetVisible(OverlayVisibilityController.Toggle()));
+        Hotkey(settings.OverlayKey, () => OverlayRef?.Writer.SetVisible(OverlayShown(OverlayVisibilityController.Toggle())));
         Hotkey(settings.LoggingKey, ToggleSessionLog);
         Hotkey(settings.BenchmarkKey, ToggleSessionLog);
         Hotkey(settings.PrevOverlayKey, () => StepOverlayFile(-1));
@@ -98,6 +98,9 @@ public partial class App
         settings.Current.LastActiveOverlayFile = overlayFile ?? "";
         settings.Save();
     }
+
+    /// <summary>The user's overlay toggle together with the App Profiles rule for the current game.</summary>
+    public bool OverlayShown(bool toggle) => toggle && (OverlayProfiles?.ShouldShowOverlay(OverlayRef?.CurrentGame ?? "") ?? true);
 
     private void ToggleSessionLog()
     {

@@ -15,6 +15,9 @@ internal static class OverlayVisibilityController
     private static EventWaitHandle? _event;
     private static bool _visible = true;
 
+    /// <summary>The user's toggle: true until the overlay key hides it.</summary>
+    public static bool Visible { get { lock (Sync) return _visible; } }
+
     public static bool Toggle()
     {
         lock (Sync)

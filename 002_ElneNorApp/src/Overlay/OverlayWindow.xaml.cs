@@ -23,7 +23,7 @@ public partial class OverlayWindow : Window
     /// <summary>Publishes Root to the native hook; corner and offsets come from the settings.</summary>
     public OverlayBitmapWriter Writer { get; }
     public OverlayLayout CurrentLayout { get; private set; } = new();
-    /// <summary>The last game seen in the foreground (process name), whose profile holds its layout; null until one is seen.</summary>
+    /// <summary>The last game seen in the foreground (process name), whose profile layout the overlay shows unless an overlay file is active; null until one is seen.</summary>
     public string? CurrentGame { get; private set; }
 
     public OverlayWindow()
@@ -45,6 +45,7 @@ public partial class OverlayWindow : Window
             FontSyncService.FontsAvailable -= OnFontsAvailable;
             _gameTimer.Stop();
             ClearWidgets();
+            Writer.Stop();
             Writer.Dispose();
         };
     }
@@ -113,6 +114,11 @@ public partial class OverlayWindow : Window
         var pid = _games.CurrentForegroundPid();
         if (pid == 0 || pid == Environment.ProcessId) return;
         var name = _games.CurrentForegroundProcess();
-        if (name is not null && !GameDetector.Ignored.Contains(name)) CurrentGame = name;
+        if (name is null || GameDetector.Ignored.Contains(name) || name == CurrentGame) return;
+        CurrentGame = name;
+        // An active overlay file keeps precedence over the game's profile layout.
+        if (Application.Current is not App app) return;
+        if (app.CurrentDownloadedOverlayFile is null) ShowLayout(App.Services.GetRequiredService<ProfileService>().Get(name).Layout);
+        Writer.SetVisible(app.OverlayShown(OverlayVisibilityController.Visible));
     }
 }
