@@ -34,6 +34,9 @@ public partial class App : Application
         var settings = Services.GetRequiredService<SettingsService>().Current;
         ShellThemeService.ApplyCode(settings.Theme, settings.CustomThemeAccent, settings.CustomThemeBackground);
         Services.GetRequiredService<LocalizationService>().Start();
+        SensorResolver.UseFahrenheit      = settings.TemperatureUnit.Equals("F", StringComparison.OrdinalIgnoreCase);
+        SensorResolver.UseMemoryMegabytes = settings.MemoryUnit.Equals("MB", StringComparison.OrdinalIgnoreCase);
+        SensorResolver.PreferAfterburner  = settings.PreferAfterburnerForAuto;
 
         // Licence gate: the program goes on only with an activated licence.
         var license = Services.GetRequiredService<LicenseService>();
@@ -52,6 +55,7 @@ public partial class App : Application
         engine.AddProvider(new AfterburnerSharedMemoryProvider());
         engine.AddProvider(new PresentMonProvider(detector));
         engine.AddProvider(new InGameFpsProvider(detector));
+        engine.AddProvider(new SystemInfoProvider());
         foreach (var plugin in PluginLoader.LoadAll(out _)) engine.AddProvider(plugin);
         engine.Start();
 

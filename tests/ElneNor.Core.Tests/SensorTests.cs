@@ -59,6 +59,22 @@ public class SensorTests
         Assert.Equal(result.Samples, doc.RootElement.GetProperty("samples").GetArrayLength());
     }
 
+    [Fact]
+    public void SystemInfoProvider_gives_the_clock_and_total_ram_through_the_engine()
+    {
+        using var engine = new SensorEngine { IntervalMs = 20 };
+        engine.AddProvider(new SystemInfoProvider());
+        engine.Start();
+        Assert.True(SpinWait.SpinUntil(() => engine.Get("win/ram/total_gb") is not null, 5000)); // the batch's last reading
+        var r = engine.LatestSnapshot();
+        Assert.Matches(@"^\d\d:\d\d$", SensorResolver.Resolve("auto/time", r));
+        Assert.Matches(@"^\d{1,2}:\d\d [AP]M$", SensorResolver.Resolve("auto/time12", r));
+        var ramGb = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024f * 1024f * 1024f);
+        Assert.Equal($"{ramGb:0} GB", SensorResolver.Resolve("auto/ramtotal", r));
+        // Display readings come from WMI, which only Windows has.
+        if (!OperatingSystem.IsWindows()) Assert.Equal("--", SensorResolver.Resolve("auto/resolutionp", r));
+    }
+
     private static readonly SensorReading[] Readings =
     [
         R("/gpu-intel-integrated/0/load/0", "Intel UHD", "GPU Core", Gpu, Load, 90, "%"),
