@@ -13,7 +13,7 @@ public sealed class SystemInfoProvider : ISensorProvider, IIntervalSensorProvide
     // The video controller is asked again after this long, so a resolution change shows up.
     private const long DisplayRefreshMs = 10_000;
     private SensorReading[] _display = Array.Empty<SensorReading>();
-    private long _displayReadAt = long.MinValue;
+    private long _displayReadAt = -DisplayRefreshMs; // due on the first poll
 
     public string Name => "System";
     public int PreferredIntervalMs => 1000;
