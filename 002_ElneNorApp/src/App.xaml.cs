@@ -34,9 +34,7 @@ public partial class App : Application
         var settings = Services.GetRequiredService<SettingsService>().Current;
         ShellThemeService.ApplyCode(settings.Theme, settings.CustomThemeAccent, settings.CustomThemeBackground);
         Services.GetRequiredService<LocalizationService>().Start();
-        SensorResolver.UseFahrenheit      = settings.TemperatureUnit.Equals("F", StringComparison.OrdinalIgnoreCase);
-        SensorResolver.UseMemoryMegabytes = settings.MemoryUnit.Equals("MB", StringComparison.OrdinalIgnoreCase);
-        SensorResolver.PreferAfterburner  = settings.PreferAfterburnerForAuto;
+        SensorResolver.ApplySettings(settings);
 
         // Licence gate: the program goes on only with an activated licence.
         var license = Services.GetRequiredService<LicenseService>();

@@ -22,6 +22,14 @@ public static class SensorResolver
     /// </summary>
     public static bool PreferAfterburner { get; set; }
 
+    /// <summary>Sets the preferences above from the saved settings.</summary>
+    public static void ApplySettings(AppSettings s)
+    {
+        UseFahrenheit      = s.TemperatureUnit.Equals("F", StringComparison.OrdinalIgnoreCase);
+        UseMemoryMegabytes = s.MemoryUnit.Equals("MB", StringComparison.OrdinalIgnoreCase);
+        PreferAfterburner  = s.PreferAfterburnerForAuto;
+    }
+
     private static readonly object _peakLock = new();
     /// <summary>
     /// Keyed by "clk:cpu", "clk:gpu" and "clk:vram". The dictionary is static and shared by every

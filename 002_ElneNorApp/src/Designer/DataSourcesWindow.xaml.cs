@@ -34,9 +34,7 @@ public partial class DataSourcesWindow : Window
         var seenRows = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var seenSources = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var snapshot = sensors.LatestSnapshot();
-        SensorResolver.UseFahrenheit       = _settings.Current.TemperatureUnit.Equals("F", StringComparison.OrdinalIgnoreCase);
-        SensorResolver.UseMemoryMegabytes = _settings.Current.MemoryUnit.Equals("MB", StringComparison.OrdinalIgnoreCase);
-        SensorResolver.PreferAfterburner  = _settings.Current.PreferAfterburnerForAuto;
+        SensorResolver.ApplySettings(_settings.Current);
         foreach (var sensor in snapshot.OrderBy(x => x.HardwareName).ThenBy(x => x.SensorName))
         {
             if (sensor.HardwareName.Equals("MSI Afterburner", StringComparison.OrdinalIgnoreCase)) continue;
