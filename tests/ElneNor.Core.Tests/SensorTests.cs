@@ -23,7 +23,8 @@ public class SensorTests
         engine.AddProvider(every);
         engine.AddProvider(slow);
         engine.Start();
-        Thread.Sleep(500);
+        // The slow provider's reading is the last one the first tick stores.
+        Assert.True(SpinWait.SpinUntil(() => engine.Get("/lpc/0/temperature/0") != null, 5000));
         Assert.Equal(["/cpu/load/0", "/lpc/0/temperature/0"], engine.LatestSnapshot().Select(r => r.Id).Order());
         // Past StaleMs (5 s) the slow provider's reading ages out, as it is not polled again within its interval.
         Thread.Sleep(5200);
