@@ -107,6 +107,16 @@ public class SensorTests
     }
 
     [Theory]
+    [InlineData(false, 6f)]
+    [InlineData(true, 6144f)]
+    public void Resolver_numeric_vram_follows_the_memory_unit(bool megabytes, float expected)
+    {
+        SensorResolver.UseMemoryMegabytes = megabytes;
+        try { Assert.Equal(expected, SensorResolver.ResolveNumeric("auto/vram", Readings)); }
+        finally { SensorResolver.UseMemoryMegabytes = false; }
+    }
+
+    [Theory]
     [InlineData("fps/low1", SensorCategory.Other, SensorKind.Other, "x", "1% Low")]
     [InlineData("/gpu/t/1", Gpu, Temperature, "GPU Hot Spot", "GPU Hotspot")]
     [InlineData("/gpu/l/2", Gpu, Load, "GPU Memory Controller", "VRAM Controller")]

@@ -40,19 +40,20 @@ namespace ElneNor.Core.Services
             {
                 // Rebuilt from scratch under the lock, so deleted files lose their rule and
                 // readers never see a half-loaded set.
+                var previous = new Dictionary<string, bool>(_rules, StringComparer.OrdinalIgnoreCase);
                 _rules.Clear();
                 foreach (var file in Directory.EnumerateFiles(_dir, "*.cfg"))
                 {
+                    var proc = Path.GetFileNameWithoutExtension(file);
                     try
                     {
-                        var proc = Path.GetFileNameWithoutExtension(file);
                         var lines = File.ReadAllLines(file);
                         bool? enabled = ParseEnabled(lines);
                         // Files with no Enabled or EnableHooking key add no rule; files that fail
-                        // to read are skipped.
+                        // to read, such as one still open for writing, keep their earlier rule.
                         if (enabled.HasValue) _rules[proc] = enabled.Value;
                     }
-                    catch { }
+                    catch { if (previous.TryGetValue(proc, out var kept)) _rules[proc] = kept; }
                 }
             }
         }

@@ -80,7 +80,8 @@ namespace ElneNor.Core.Services
                     case SensorKind.Load:
                         // "total" is tested first so a total load never takes a per-core label.
                         if (l.Contains("total")) return "CPU Usage";
-                        if (l.Contains("thread")) return "CPU " + CoreLabel(raw) + " Load";
+                        // "CPU Core #1 Thread #2" becomes "CPU Core 1 Thread 2 Load".
+                        if (l.IndexOf("thread") is int t and >= 0) return "CPU " + CoreLabel(raw[..t]) + " Thread " + DigitsOnly(raw[t..]) + " Load";
                         if (l.Contains("core #")) return "CPU " + CoreLabel(raw) + " Load";
                         return "CPU Usage";
                     case SensorKind.Usage:

@@ -670,7 +670,7 @@ public static class SensorResolver
         "auto/rammb"   => RamUsedGb(r) is float ramMb ? ramMb * 1024f : null,
         "auto/ramgb"   => RamUsedGb(r),
         "auto/ramtotal" => RamTotalGb(r),
-        "auto/vram"    => VramUsedMb(r) is float vramMb ? vramMb / 1024f : null,
+        "auto/vram"    => VramUsedMb(r) is float vramMb ? vramMb / (UseMemoryMegabytes ? 1f : 1024f) : null,
         "auto/vrammb"  => VramUsedMb(r),
         "auto/vramgb"  => VramUsedMb(r) is float vramGb ? vramGb / 1024f : null,
         "auto/resolutionp" => (float?)ResolutionHeight(r),
