@@ -74,7 +74,10 @@ public partial class DataSourcesWindow : Window
     {
         if (_selectMode)
         {
-            _settings.Current.DataSources = _rows.Where(r => r.Selected).Select(r => r.Id).ToList();
+            // Saved sources that have no row here (absent now, Afterburner, a repeated name) stay saved.
+            var shown = _rows.Select(r => r.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            _settings.Current.DataSources = _rows.Where(r => r.Selected).Select(r => r.Id)
+                .Concat(_settings.Current.DataSources.Where(id => !shown.Contains(id))).ToList();
             _settings.Save();
             Changed = true;
         }

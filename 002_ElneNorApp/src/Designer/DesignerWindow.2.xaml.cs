@@ -191,12 +191,16 @@ public partial class DesignerWindow : Window
         };
         Canvas.SetLeft(box, w.X);
         Canvas.SetTop(box, w.Y);
-        box.MouseLeftButtonDown += OnWidgetMouseDown;
         box.MouseLeftButtonDown += (s, e) =>
         {
             if (e.ClickCount == 2)
+            {
                 BeginInlineEdit((WidgetConfig)((Border)s!).Tag);
+                // An opened editor keeps the click, so no drag starts and takes its focus.
+                e.Handled = _inlineEditor != null;
+            }
         };
+        box.MouseLeftButtonDown += OnWidgetMouseDown;
         box.SizeChanged += (_, _) => QueueWorkspaceBounds();
         DesignCanvas.Children.Add(box);
         _blocks[w.Id] = (box, built);
@@ -281,12 +285,16 @@ public partial class DesignerWindow : Window
             Tag = w
         };
         Canvas.SetLeft(box, w.X); Canvas.SetTop(box, w.Y);
-        box.MouseLeftButtonDown += OnWidgetMouseDown;
         box.MouseLeftButtonDown += (s, e) =>
         {
             if (e.ClickCount == 2)
+            {
                 BeginInlineEdit((WidgetConfig)((Border)s!).Tag);
+                // An opened editor keeps the click, so no drag starts and takes its focus.
+                e.Handled = _inlineEditor != null;
+            }
         };
+        box.MouseLeftButtonDown += OnWidgetMouseDown;
         box.SizeChanged += (_, _) => QueueWorkspaceBounds();
         DesignCanvas.Children.Insert(Math.Max(0, z), box);
         _blocks[w.Id] = (box, built);
@@ -328,7 +336,7 @@ public partial class DesignerWindow : Window
         _dragStartMouse = e.GetPosition(DesignCanvas);
         _dragStartPos.Clear();
         foreach (var wc in _selection)
-            _dragStartPos[wc.Id] = new Point(wc.X, wc.Y);
+            if (!wc.Locked) _dragStartPos[wc.Id] = new Point(wc.X, wc.Y);   // locked layers stay put
         DesignCanvas.CaptureMouse();
         e.Handled = true;
     }

@@ -37,7 +37,7 @@ public partial class DesignerWindow
 			{ PropUnitColor.SelectedItem = it; break; }
 
 		// Appearance
-		PropSizeBox.Text = ((int)w.FontSize).ToString();
+		PropSizeBox.Text = w.FontSize.ToString(CultureInfo.InvariantCulture);
 		PropFont.SelectedItem = string.IsNullOrWhiteSpace(w.FontFamily) ? _profile.Layout.FontFamily : w.FontFamily;
 
 		// Font style — match by "Weight|Style".
@@ -88,7 +88,7 @@ public partial class DesignerWindow
 		PushUndo("props");
 
 		// Font size box is shared across the whole selection.
-		if (sender == PropSizeBox && double.TryParse(PropSizeBox.Text, out var szAll) && szAll is >= 6 and <= 200)
+		if (sender == PropSizeBox && double.TryParse(PropSizeBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var szAll) && szAll is >= 6 and <= 200)
 		{
 			foreach (var a in _selection) a.FontSize = szAll;
 			foreach (var lb in _selection) RefreshBlock(lb);
@@ -149,7 +149,7 @@ public partial class DesignerWindow
 		}
 
 		// Parse font size — only a valid in-range value is applied.
-		if (double.TryParse(PropSizeBox.Text, out var sz) && sz is >= 6 and <= 200)
+		if (double.TryParse(PropSizeBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var sz) && sz is >= 6 and <= 200)
 			w.FontSize = sz;
 
 		// Width / height boxes, then the sliders.

@@ -27,8 +27,8 @@ public partial class DesignerWindow : Window
     static readonly System.Text.Json.JsonSerializerOptions IoJson = new() { WriteIndented = true };
     static readonly System.Text.Json.JsonSerializerOptions UndoJson = new();
 
-    // Collapses the left panel.
-    void OnRailHelp(object s, RoutedEventArgs e) { LeftPanel.Visibility = Visibility.Collapsed; LeftHandleGlyph.Text = "›"; ApplyEditorLocalization(); }
+    // Shows the left help panel, or collapses it when it is open.
+    void OnRailHelp(object s, RoutedEventArgs e) { bool show = LeftPanel.Visibility != Visibility.Visible; LeftPanel.Visibility = show ? Visibility.Visible : Visibility.Collapsed; LeftHandleGlyph.Text = show ? "‹" : "›"; ApplyEditorLocalization(); }
 
     void OnClosed(object s, EventArgs e)
     {

@@ -100,10 +100,12 @@ public partial class DesignerWindow : Window
     {
         zoom = Math.Clamp(zoom, ZoomMin, ZoomMax);
         if (Math.Abs(zoom - _zoom) < .00001) return;
+        // Where the canvas point sits in the viewport now; the scroll keeps it there.
+        var anchor = new Point(canvasPoint.X * _zoom - CanvasScroll.HorizontalOffset, canvasPoint.Y * _zoom - CanvasScroll.VerticalOffset);
         _zoom = zoom;
         ApplyCanvasScale();
         CanvasScroll.UpdateLayout();
-        ScrollWorkspace(0, 0);
+        ScrollWorkspace(canvasPoint.X * _zoom - anchor.X, canvasPoint.Y * _zoom - anchor.Y);
     }
 
     private void SyncZoomControl()
