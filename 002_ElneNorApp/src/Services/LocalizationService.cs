@@ -147,6 +147,9 @@ public sealed class LocalizationService
         return language switch
         {
             "en" => "en-US",
+            // Spanish outside Spain takes the Latin American pack; Traditional Chinese its own.
+            "es" when name.Length > 2 && !name.Replace('_', '-').StartsWith("es-ES", StringComparison.OrdinalIgnoreCase) => "es-419",
+            "zh" when new[] { "Hant", "-TW", "-HK", "-MO" }.Any(t => name.Replace('_', '-').Contains(t, StringComparison.OrdinalIgnoreCase)) => "zh-TW",
             "es" => "es-ES",
             "pt" => "pt-BR",
             "de" => "de-DE",
@@ -401,6 +404,11 @@ public sealed class LocalizationService
         else if (element is ContentControl content
                  && !BindingOperations.IsDataBound(content, ContentControl.ContentProperty))
             TranslateObjectProperty(content, nameof(ContentControl.Content), () => content.Content, value => content.Content = value);
+        // Tabs, group boxes and menu items keep their text in Header.
+        if (element is HeaderedContentControl headered && !BindingOperations.IsDataBound(headered, HeaderedContentControl.HeaderProperty))
+            TranslateObjectProperty(headered, nameof(HeaderedContentControl.Header), () => headered.Header, value => headered.Header = value);
+        else if (element is HeaderedItemsControl headeredItems && !BindingOperations.IsDataBound(headeredItems, HeaderedItemsControl.HeaderProperty))
+            TranslateObjectProperty(headeredItems, nameof(HeaderedItemsControl.Header), () => headeredItems.Header, value => headeredItems.Header = value);
     }
 
     private static bool LooksLikeUiText(string value)
@@ -428,7 +436,7 @@ public static class LocalizedMessageBox
     }
     public static MessageBoxResult Show(string messageBoxText) => MessageBox.Show(T(messageBoxText));
     public static MessageBoxResult Show(string messageBoxText, string? caption) => MessageBox.Show(T(messageBoxText), T(caption));
-    public static MessageBoxResult Show(Window? owner, string messageBoxText, string? caption) => MessageBox.Show(owner!, T(messageBoxText), T(caption));
+    public static MessageBoxResult Show(Window? owner, string messageBoxText, string? caption) => owner is null ? Show(messageBoxText, caption) : MessageBox.Show(owner, T(messageBoxText), T(caption));
     public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon) => MessageBox.Show(T(messageBoxText), T(caption), button, icon);
-    public static MessageBoxResult Show(Window? owner, string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon) => MessageBox.Show(owner!, T(messageBoxText), T(caption), button, icon);
+    public static MessageBoxResult Show(Window? owner, string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon) => owner is null ? Show(messageBoxText, caption, button, icon) : MessageBox.Show(owner, T(messageBoxText), T(caption), button, icon);
 }
