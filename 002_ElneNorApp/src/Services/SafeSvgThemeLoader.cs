@@ -11,6 +11,8 @@ namespace ElneNor.App.Services;
 public static class SafeSvgThemeLoader
 {
     private const int MaxElements = 700;
+    // A number as SVG writes it: "-1", "2.5", ".5" or "1e-3"; "1.5.5" is 1.5 and .5.
+    private const string NumberPattern = "[-+]?(?:\\d+(?:\\.\\d*)?|\\.\\d+)(?:[eE][-+]?\\d+)?";
 
     public static Brush LoadOrTransparent(string path)
     {
@@ -99,20 +101,22 @@ public static class SafeSvgThemeLoader
         return gradients;
     }
 
-    private static void AddElement(DrawingGroup target, XElement e, Dictionary<string, Brush> gradients, double inheritedOpacity)
+    // A shape without its own fill takes its group's, and black at the top, as SVG does.
+    private static void AddElement(DrawingGroup target, XElement e, Dictionary<string, Brush> gradients, double inheritedOpacity, string inheritedFill = "#000000")
     {
         var name = e.Name.LocalName.ToLowerInvariant();
         if (name is "defs" or "lineargradient" or "stop" or "title" or "desc") return;
         var opacity = Math.Clamp(inheritedOpacity * Number(e.Attribute("opacity")?.Value, 1), 0, 1);
+        var fillValue = e.Attribute("fill")?.Value ?? inheritedFill;
         if (name == "g")
         {
-            foreach (var child in e.Elements()) AddElement(target, child, gradients, opacity);
+            foreach (var child in e.Elements()) AddElement(target, child, gradients, opacity, fillValue);
             return;
         }
 
         Geometry? geometry = name switch
         {
-            "rect" => new RectangleGeometry(new Rect(Number(e.Attribute("x")?.Value), Number(e.Attribute("y")?.Value), Positive(e.Attribute("width")?.Value), Positive(e.Attribute("height")?.Value)), Math.Max(0, Number(e.Attribute("rx")?.Value)), Math.Max(0, Number(e.Attribute("ry")?.Value))),
+            "rect" => new RectangleGeometry(new Rect(Number(e.Attribute("x")?.Value), Number(e.Attribute("y")?.Value), Positive(e.Attribute("width")?.Value), Positive(e.Attribute("height")?.Value)), Math.Max(0, Number(e.Attribute("rx")?.Value, Number(e.Attribute("ry")?.Value))), Math.Max(0, Number(e.Attribute("ry")?.Value, Number(e.Attribute("rx")?.Value)))),
             "circle" => new EllipseGeometry(new Point(Number(e.Attribute("cx")?.Value), Number(e.Attribute("cy")?.Value)), Positive(e.Attribute("r")?.Value), Positive(e.Attribute("r")?.Value)),
             "ellipse" => new EllipseGeometry(new Point(Number(e.Attribute("cx")?.Value), Number(e.Attribute("cy")?.Value)), Positive(e.Attribute("rx")?.Value), Positive(e.Attribute("ry")?.Value)),
             "line" => new LineGeometry(new Point(Number(e.Attribute("x1")?.Value), Number(e.Attribute("y1")?.Value)), new Point(Number(e.Attribute("x2")?.Value), Number(e.Attribute("y2")?.Value))),
@@ -123,7 +127,7 @@ public static class SafeSvgThemeLoader
         };
         if (geometry is null) return;
 
-        var fill = name is "line" or "polyline" ? null : Paint(e.Attribute("fill")?.Value, gradients, opacity);
+        var fill = name is "line" or "polyline" ? null : Paint(fillValue, gradients, opacity);
         var stroke = Paint(e.Attribute("stroke")?.Value, gradients, opacity);
         var width = Math.Clamp(Number(e.Attribute("stroke-width")?.Value, 1), 0, 80);
         Pen? pen = stroke is null || width <= 0 ? null : new Pen(stroke, width);
@@ -144,7 +148,7 @@ public static class SafeSvgThemeLoader
     private static Geometry? PointsGeometry(string? value, bool close)
     {
         if (string.IsNullOrWhiteSpace(value)) return null;
-        var numbers = Regex.Matches(value, "-?\\d+(?:\\.\\d+)?").Select(x => double.Parse(x.Value, CultureInfo.InvariantCulture)).ToArray();
+        var numbers = Regex.Matches(value, NumberPattern).Select(x => double.Parse(x.Value, CultureInfo.InvariantCulture)).ToArray();
         if (numbers.Length < 4 || numbers.Length % 2 != 0 || numbers.Length > 400) return null;
         var geometry = new StreamGeometry();
         using (var ctx = geometry.Open())
@@ -165,7 +169,7 @@ public static class SafeSvgThemeLoader
 
     private static Rect ParseViewBox(string? value)
     {
-        var numbers = Regex.Matches(value ?? "", "-?\\d+(?:\\.\\d+)?").Select(x => double.Parse(x.Value, CultureInfo.InvariantCulture)).ToArray();
+        var numbers = Regex.Matches(value ?? "", NumberPattern).Select(x => double.Parse(x.Value, CultureInfo.InvariantCulture)).ToArray();
         if (numbers.Length != 4 || numbers[2] <= 0 || numbers[3] <= 0 || numbers.Any(x => Math.Abs(x) > 100000)) throw new InvalidDataException("SVG requires a valid viewBox.");
         return new Rect(numbers[0], numbers[1], numbers[2], numbers[3]);
     }
