@@ -321,7 +321,7 @@ public sealed class WebApiService
     {
         if (string.IsNullOrWhiteSpace(url)) return null;
         var name = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(url)))[..24]
-                   + Path.GetExtension(url);
+                   + Path.GetExtension(url.Split('?', '#')[0]);
         if (string.IsNullOrEmpty(Path.GetExtension(name))) name += ".img";
         var path = Path.Combine(_thumbDir, name);
         if (File.Exists(path) && new FileInfo(path).Length > 0) return path;

@@ -108,9 +108,10 @@ public partial class HardwarePage : UserControl
             FpsRows.Children.Add(MiniRow("Peak",  $"{FpsChart.Peak:0} FPS"));
             FpsRows.Children.Add(MiniRow("Avg",   $"{FpsChart.Average:0} FPS"));
         }
-        else if (FpsRows.Children.Count == 0)
+        else if (FpsRows.Children.Count == 0 || FpsValue.Text != "--")
         {
             FpsValue.Text = "--";
+            FpsRows.Children.Clear();
             FpsRows.Children.Add(MiniRow("Status", "No game running"));
         }
 

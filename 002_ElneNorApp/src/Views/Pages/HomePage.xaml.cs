@@ -78,11 +78,11 @@ public partial class HomePage : UserControl
         var cached = _dash.LoadCached(lang);
         if (cached != null) Apply(cached);
 
-        _cts = new System.Threading.CancellationTokenSource();
+        var cts = _cts = new System.Threading.CancellationTokenSource();
         try
         {
-            var fresh = await _dash.FetchAsync(lang, _cts.Token);
-            if (fresh != null && !_cts.IsCancellationRequested) Apply(fresh);
+            var fresh = await _dash.FetchAsync(lang, cts.Token);
+            if (fresh != null && !cts.IsCancellationRequested) Apply(fresh);
         }
         catch (OperationCanceledException) { }
 

@@ -74,7 +74,8 @@ namespace ElneNor.App.Views.Pages
 
         private async Task LoadAsync(bool reset)
         {
-            if (_loading) return;
+            // A reset (new search, sort or category) cancels a load still in flight; load more waits.
+            if (_loading && !reset) return;
             _loading = true;
 
             if (reset)
@@ -91,12 +92,14 @@ namespace ElneNor.App.Views.Pages
 
             MarketPage? page = null;
             try { page = await _dash.GetMarketplaceAsync(_page, _query, _category, _sort, ct); }
-            catch (OperationCanceledException) { _loading = false; return; }
+            // A cancelled load leaves the flag set while a newer load owns it.
+            catch (OperationCanceledException) { _loading = _cts is { } newer && newer.Token != ct; return; }
 
-            if (ct.IsCancellationRequested) { _loading = false; return; }
+            if (ct.IsCancellationRequested) { _loading = _cts is { } newer && newer.Token != ct; return; }
             if (page is null)
             {
                 if (CardHost.Items.Count == 0) ShowStatus("Could not reach elnenor.example.", retry: true);
+                if (!reset) _page--;
                 _loading = false;
                 return;
             }
@@ -240,11 +243,11 @@ namespace ElneNor.App.Views.Pages
         private void BuildCategories(List<MarketCategory> categories)
         {
             ChipPanel.Children.Clear();
-            ChipPanel.Children.Add(MakeChip("All", "", selected: true));
+            ChipPanel.Children.Add(MakeChip("All", "", selected: _category == ""));
             foreach (var c in categories)
             {
                 if (c.Total <= 0) continue;
-                ChipPanel.Children.Add(MakeChip($"{c.Name} ({c.Total})", c.Slug, selected: false));
+                ChipPanel.Children.Add(MakeChip($"{c.Name} ({c.Total})", c.Slug, selected: c.Slug == _category));
             }
         }
 

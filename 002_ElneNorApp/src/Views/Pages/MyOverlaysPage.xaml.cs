@@ -85,12 +85,12 @@ public partial class MyOverlaysPage : UserControl
         _ = LoadWebThumbsAsync();
     }
 
-    // Strip version/copy suffixes and non-alphanumerics so differently-named
+    // Strip version/copy suffixes and everything but letters and digits (any script) so differently-named
     // downloads of the same overlay collapse into one card.
     private static string GroupKey(string name)
     {
         var nJob = Regex.Replace(name.ToLowerInvariant(), @"\(\d+\)|\bcopy\b|\bv\d+\b", " ");
-        return Regex.Replace(nJob, @"[^a-z0-9]+", "");
+        return Regex.Replace(nJob, @"[^\p{L}\p{N}]+", "");
     }
 
     private async Task LoadWebThumbsAsync()
