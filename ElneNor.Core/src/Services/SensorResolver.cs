@@ -265,7 +265,7 @@ public static class SensorResolver
     private static float? Temp(float? celsius)
         => celsius is null ? null : (UseFahrenheit ? celsius * 9f / 5f + 32f : celsius);
 
-    private static string T(float? celsius)
+    private static string FormatTemp(float? celsius)
     {
         // Returns a four-wide, right-aligned string, for example "  65" for 65. Callers trim it.
         if (celsius is not float c) return "  --";
@@ -409,7 +409,7 @@ public static class SensorResolver
         r = ForAutoId(sensorId, r);
         string value = ResolveValue(sensorId, r);
         string unit = UnitFor(sensorId, r);
-        // The % unit is carried separately. A value such as "57%" from F or FormatAuto is shown as
+        // The % unit is carried separately. A value such as "57%" from FormatWhole or FormatAuto is shown as
         // "57" with unit "%" and not as "57% %".
         if (unit == "%" && value.EndsWith('%')) value = value[..^1];
         return new DisplayParts(value, unit);
@@ -429,11 +429,11 @@ public static class SensorResolver
         // Display.
         return sensorId switch
         {
-            "auto/gpu"     => F(Pick(r, SensorCategory.Gpu, SensorKind.Load, "GPU Core")) + "%",
-            "auto/cpu"     => F(Pick(r, SensorCategory.Cpu, SensorKind.Load, "CPU Total")) + "%",
-            "auto/gputemp" => T(Pick(r, SensorCategory.Gpu, SensorKind.Temperature, "GPU Core")).Trim(),
-            "auto/cputemp" => T(CpuTemperature(r)).Trim(),
-            "auto/ram"     => F(Pick(r, SensorCategory.Memory, SensorKind.Load, "Memory")) + "%",
+            "auto/gpu"     => FormatWhole(Pick(r, SensorCategory.Gpu, SensorKind.Load, "GPU Core")) + "%",
+            "auto/cpu"     => FormatWhole(Pick(r, SensorCategory.Cpu, SensorKind.Load, "CPU Total")) + "%",
+            "auto/gputemp" => FormatTemp(Pick(r, SensorCategory.Gpu, SensorKind.Temperature, "GPU Core")).Trim(),
+            "auto/cputemp" => FormatTemp(CpuTemperature(r)).Trim(),
+            "auto/ram"     => FormatWhole(Pick(r, SensorCategory.Memory, SensorKind.Load, "Memory")) + "%",
             "auto/rammb"   => RamUsedGb(r) is float ramMb ? $"{ramMb * 1024f:0}" : "--",
             "auto/ramgb"   => RamUsedGb(r) is float ramGb ? $"{ramGb:0.0}" : "--",
             "auto/ramtotal" => RamTotalGb(r) is float ramTotal ? $"{ramTotal:0}" : "--",
@@ -445,8 +445,8 @@ public static class SensorResolver
                                (s.SensorName.Contains("Memory Total", StringComparison.OrdinalIgnoreCase) ||
                                 s.SensorName.Contains("GPU Memory Limit", StringComparison.OrdinalIgnoreCase)))
                     .Select(s => (float?)MemoryMb(s))
-                    .FirstOrDefault(v => v > 0) is float ctm
-                    ? $"{MemoryMb(vramUsed) / (UseMemoryMegabytes ? 1f : 1024f):0}/{ctm / (UseMemoryMegabytes ? 1f : 1024f):0}"
+                    .FirstOrDefault(v => v > 0) is float totalMb
+                    ? $"{MemoryMb(vramUsed) / (UseMemoryMegabytes ? 1f : 1024f):0}/{totalMb / (UseMemoryMegabytes ? 1f : 1024f):0}"
                     : $"{MemoryMb(vramUsed) / (UseMemoryMegabytes ? 1f : 1024f):0}",
             "auto/vrammb"  => VramUsedMb(r) is float vramMb ? $"{vramMb:0}" : "--",
             "auto/vramgb"  => VramUsedMb(r) is float vramGb ? $"{vramGb / 1024f:0.0}" : "--",
@@ -714,7 +714,7 @@ public static class SensorResolver
     /// <summary>
     /// Rounds to a whole number. A missing value shows "--".
     /// </summary>
-    private static string F(float? v) => v is { } x ? $"{x:0}" : "--";
+    private static string FormatWhole(float? v) => v is { } x ? $"{x:0}" : "--";
 
     private static bool IsAb(SensorReading s) => s.HardwareName.Equals("MSI Afterburner", StringComparison.OrdinalIgnoreCase);
 
