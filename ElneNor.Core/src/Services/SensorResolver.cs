@@ -673,7 +673,7 @@ public static class SensorResolver
         "auto/vram"    => VramUsedMb(r) is float vramMb ? vramMb / (UseMemoryMegabytes ? 1f : 1024f) : null,
         "auto/vrammb"  => VramUsedMb(r),
         "auto/vramgb"  => VramUsedMb(r) is float vramGb ? vramGb / 1024f : null,
-        "auto/resolutionp" => (float?)ResolutionHeight(r),
+        "auto/resolutionp" => ResolutionHeight(r),
         "auto/cpupower"  => CpuPower(r),
         "auto/gpuhotspot" => Temp(OptionalMetric(r, SensorCategory.Gpu, SensorKind.Temperature, "°C", "Hot Spot", "Hotspot")),
         "auto/gpuboardpower" => OptionalMetric(r, SensorCategory.Gpu, SensorKind.Power, "W", "Total Board Power", "Board Power"),
