@@ -16,9 +16,8 @@ namespace ElneNor.Core.Services
         {
             var raw = r.SensorName?.Trim() ?? "";
             var l = raw.ToLowerInvariant();
-            var id = r.Id;
 
-            switch (id)
+            switch (r.Id)
             {
                 case "fps/current": return "FPS";
                 case "fps/frametime": return "Frametime";
