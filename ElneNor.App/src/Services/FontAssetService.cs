@@ -46,7 +46,7 @@ public static class FontAssetService
     private static bool Bind(OverlayLayout layout, string jsonFile, string root, Dictionary<string, (string File, string Hash)> cached)
     {
         var changed = false;
-        (string Asset, string Hash, bool ok) BindOne(string asset, string hash, string family, string weight, string style)
+        (string Asset, string Hash, bool Changed) BindOne(string asset, string hash, string family, string weight, string style)
         {
             var match = FindCached(asset, family, weight, style, jsonFile, root, cached);
             if (match is null) return (asset, hash, false);
@@ -55,14 +55,14 @@ public static class FontAssetService
             return (file.File, file.Hash, !same);
         }
         var rootResult = BindOne(layout.FontAsset, layout.FontAssetHash, layout.FontFamily, "Normal", "Normal");
-        layout.FontAsset = rootResult.Asset; layout.FontAssetHash = rootResult.Hash; changed |= rootResult.ok;
+        layout.FontAsset = rootResult.Asset; layout.FontAssetHash = rootResult.Hash; changed |= rootResult.Changed;
         foreach (var w in layout.Widgets)
         {
             var result = BindOne(w.FontAsset, w.FontAssetHash,
                 string.IsNullOrWhiteSpace(w.FontFamily) ? layout.FontFamily : w.FontFamily,
                 string.IsNullOrWhiteSpace(w.FontWeight) ? (w.Type is "fps" or "text" or "circle" or "gauge" or "graph" ? "Bold" : "Normal") : w.FontWeight,
                 string.IsNullOrWhiteSpace(w.FontStyle) ? "Normal" : w.FontStyle);
-            w.FontAsset = result.Asset; w.FontAssetHash = result.Hash; changed |= result.ok;
+            w.FontAsset = result.Asset; w.FontAssetHash = result.Hash; changed |= result.Changed;
         }
         return changed;
     }

@@ -39,11 +39,11 @@ public static class FontSyncService
         foreach (var w in layout.Widgets)
         {
             if (w.Type is "image" or "rect" or "light") continue;
-            bool uses = string.IsNullOrWhiteSpace(w.FontFamily);
-            string family = uses ? layout.FontFamily : w.FontFamily;
+            bool usesLayoutFont = string.IsNullOrWhiteSpace(w.FontFamily);
+            string family = usesLayoutFont ? layout.FontFamily : w.FontFamily;
             string weight = string.IsNullOrWhiteSpace(w.FontWeight) ? (w.Type is "fps" or "text" or "circle" or "gauge" or "graph" ? "Bold" : "Normal") : w.FontWeight;
             string style = string.IsNullOrWhiteSpace(w.FontStyle) ? "Normal" : w.FontStyle;
-            Add(family, weight, style, uses && string.IsNullOrWhiteSpace(w.FontAsset) ? layout.FontAssetHash : w.FontAssetHash);
+            Add(family, weight, style, usesLayoutFont && string.IsNullOrWhiteSpace(w.FontAsset) ? layout.FontAssetHash : w.FontAssetHash);
         }
         layout.RequiredFonts = requirements.GroupBy(f => FaceKey(f.Family, f.Weight, f.Style)).Select(g => g.First()).ToList();
 
