@@ -186,12 +186,12 @@ public sealed class LocalizationService
         var values = new List<string>();
         try
         {
-            uint named = 0, buffer = 0;
+            uint languageCount = 0, buffer = 0;
             const uint mui = 0x00000008;
-            if (GetUserPreferredUILanguages(mui, out named, null, ref buffer) && buffer > 0)
+            if (GetUserPreferredUILanguages(mui, out languageCount, null, ref buffer) && buffer > 0)
             {
                 var data = new char[buffer];
-                if (GetUserPreferredUILanguages(mui, out named, data, ref buffer))
+                if (GetUserPreferredUILanguages(mui, out languageCount, data, ref buffer))
                     values.AddRange(new string(data).Split('\0', StringSplitOptions.RemoveEmptyEntries));
             }
         }
