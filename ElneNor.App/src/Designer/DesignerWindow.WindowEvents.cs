@@ -21,7 +21,7 @@ using TextBox = System.Windows.Controls.TextBox;
 
 namespace ElneNor.App.Designer;
 
-/// <summary>Code-behind: rulers, zoom/pan, layer editing, property inspector, import/export.</summary>
+/// <summary>JSON options, the help panel toggle, window events and the sensor match key.</summary>
 public partial class DesignerWindow : Window
 {
     static readonly System.Text.Json.JsonSerializerOptions IoJson = new() { WriteIndented = true };
