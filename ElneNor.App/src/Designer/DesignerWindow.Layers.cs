@@ -439,8 +439,7 @@ public partial class DesignerWindow : Window
                 double left0 = startPos.X + dx, top0 = startPos.Y + dy;
                 double[] mx = { left0, left0 + w / 2, left0 + w };
                 double[] my = { top0, top0 + h / 2, top0 + h };
-                double SNAP = 6;
-                double bestDX = SNAP, bestDY = SNAP;
+                double bestDX = GuideTol, bestDY = GuideTol;
                 double guideX = double.NaN, guideY = double.NaN;
                 double adjX = 0, adjY = 0;
                 foreach (var wc in _profile.Layout.Widgets)
@@ -468,8 +467,8 @@ public partial class DesignerWindow : Window
             foreach (var wc in _selection)
             {
                 if (!_dragStartPos.TryGetValue(wc.Id, out var s0)) continue;
-                wc.X = Math.Max(0, Math.Round((s0.X + dx) / 1) * 1);
-                wc.Y = Math.Max(0, Math.Round((s0.Y + dy) / 1) * 1);
+                wc.X = Math.Max(0, Math.Round((s0.X + dx) / GridSnap) * GridSnap);
+                wc.Y = Math.Max(0, Math.Round((s0.Y + dy) / GridSnap) * GridSnap);
                 var box = _blocks[wc.Id].Block;
                 Canvas.SetLeft(box, wc.X);
                 Canvas.SetTop(box, wc.Y);
