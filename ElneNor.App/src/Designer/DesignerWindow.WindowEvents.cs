@@ -39,7 +39,7 @@ public partial class DesignerWindow : Window
         _localization.LanguageChanged -= OnLanguageChanged;
         foreach (var b in _blocks.Values) b.Built.Stop?.Invoke();   // widget timers/media — no leaks
     }
-    void OnDataChanged(object s, EventArgs e) { if (_dirty) AutoSave(); }
+    void OnWindowDeactivated(object s, EventArgs e) { if (_dirty) AutoSave(); }
 
     internal static string SensorMatchKey(string value)
     {
