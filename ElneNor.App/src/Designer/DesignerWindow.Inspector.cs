@@ -100,7 +100,7 @@ public partial class DesignerWindow
 		// Bind a sensor only when one is selected.
 		if (PropSensor.SelectedValue is string sid) w.SensorId = sid;
 		w.ShowUnit  = PropShowUnit.IsChecked == true;
-		if (PropUnitPosition.SelectedItem is ComboBoxItem upP) w.UnitPosition = (string)upP.Tag;
+		if (PropUnitPosition.SelectedItem is ComboBoxItem unitPos) w.UnitPosition = (string)unitPos.Tag;
 
 		// Unit-size slider + number box share the same value; the box only
 		// applies a valid in-range value.
@@ -180,7 +180,7 @@ public partial class DesignerWindow
 		if (PropLightShape.SelectedItem is ComboBoxItem lsp) w.LightShape = (string)lsp.Tag!;
 		if (PropLightEffect.SelectedItem is ComboBoxItem lep && int.TryParse((string)lep.Tag!, out var leVal)) w.LightEffect = leVal;
 		if (double.TryParse(PropThickness.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var th)) w.Thickness = Math.Max(1, th);
-		if (double.TryParse(PropLightSpeed.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var ls2)) w.LightSpeed = Math.Clamp(ls2, 0.2, 3.0);
+		if (double.TryParse(PropLightSpeed.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var speed)) w.LightSpeed = Math.Clamp(speed, 0.2, 3.0);
 		if (double.TryParse(PropLightRotation.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var rot)) w.Rotation = rot % 360;
 		if (PropGraphStyle.SelectedItem is ComboBoxItem gs && int.TryParse((string)gs.Tag!, out var st))
 			w.Style = st;

@@ -444,8 +444,8 @@ public partial class DesignerWindow : Window
                 double adjX = 0, adjY = 0;
                 foreach (var wc in _profile.Layout.Widgets)
                 {
-                    if (_selection.Contains(wc) || !_blocks.TryGetValue(wc.Id, out var pbb)) continue;
-                    double bw = pbb.Block.ActualWidth, bh = pbb.Block.ActualHeight;
+                    if (_selection.Contains(wc) || !_blocks.TryGetValue(wc.Id, out var otherBlock)) continue;
+                    double bw = otherBlock.Block.ActualWidth, bh = otherBlock.Block.ActualHeight;
                     double[] ox = { wc.X, wc.X + bw / 2, wc.X + bw };
                     double[] oy = { wc.Y, wc.Y + bh / 2, wc.Y + bh };
                     foreach (double m in mx)
