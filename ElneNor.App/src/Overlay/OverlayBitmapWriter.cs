@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using ElneNor.App.Overlay;
 
 namespace ElneNor.App.Overlay;
 
@@ -58,7 +57,7 @@ public sealed class OverlayBitmapWriter : IDisposable
         try
         {
             _mmf = MemoryMappedFile.CreateOrOpen(ShmName, ShmSize);
-            _acc = _mmf.CreateViewAccessor(0, (long)ShmSize);
+            _acc = _mmf.CreateViewAccessor(0, ShmSize);
         }
         catch { _mmf = null; _acc = null; }
 
@@ -199,7 +198,7 @@ public sealed class OverlayBitmapWriter : IDisposable
             writeBuf = _tightBuffer;
         }
 
-        _acc.WriteArray(32, writeBuf, 0, cropSize);
+        _acc.WriteArray(HeaderSize, writeBuf, 0, cropSize);
         _acc.Write(0, Magic);
         _acc.Write(4, HeaderVersion);
         _acc.Write(8, (uint)cw);
@@ -264,6 +263,6 @@ public sealed class OverlayBitmapWriter : IDisposable
         _mmf = null;
     }
 
-    // HeaderSize (32): BGRA bytes follow at offset 32.
-    private static readonly long ShmSize = 32L + (long)MaxW * MaxH * 4;
+    // BGRA bytes follow the header.
+    private static readonly long ShmSize = HeaderSize + (long)MaxW * MaxH * 4;
 }
