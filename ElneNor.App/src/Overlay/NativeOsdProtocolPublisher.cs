@@ -93,7 +93,7 @@ internal sealed class NativeOsdProtocolPublisher : IDisposable
             int slotOffset = HeaderSize + (int)nextSlot * SlotSize;
 
             int payloadByteSize = BuildObservationCommands(sequence);
-            int commandCount = payloadByteSize;
+            int declaredPayloadSize = payloadByteSize;
             uint checksum = ComputeFnv1a(_commandPayload, payloadByteSize);
 
             if (_malformedStressEnabled && sequence > 0)
@@ -104,7 +104,7 @@ internal sealed class NativeOsdProtocolPublisher : IDisposable
                         checksum ^= 0xA5A5_A5A5u;
                         break;
                     case 40:
-                        commandCount = SlotSize;
+                        declaredPayloadSize = SlotSize;
                         break;
                     case 60:
                         BinaryPrimitives.WriteUInt32LittleEndian(_commandPayload.AsSpan(4, 4), 4);
@@ -123,7 +123,7 @@ internal sealed class NativeOsdProtocolPublisher : IDisposable
             _view.Write(slotOffset + 0, sequence);
             _view.WriteArray(slotOffset + SlotHeaderSize, _commandPayload, 0, payloadByteSize);
             _view.Write(slotOffset + 4, 2u);
-            _view.Write(slotOffset + 8, (uint)commandCount);
+            _view.Write(slotOffset + 8, (uint)declaredPayloadSize);
             _view.Write(slotOffset + 12, checksum);
             uint slotFlags = (active ? ValidationOnlyFlag : 0u);
             if (active && _textPilotEnabled)
@@ -148,7 +148,7 @@ internal sealed class NativeOsdProtocolPublisher : IDisposable
                 | TextCommandsCapability | SensorValuesCapability);
             _view.Write(24, nextSlot);
             _view.Write(32, (uint)SlotCount);
-            _view.Write(36, (uint)commandCount);
+            _view.Write(36, (uint)declaredPayloadSize);
             _view.Write(40, unchecked((uint)Environment.ProcessId));
             _view.Write(44, slotFlags);
             _view.Write(48, parity);
