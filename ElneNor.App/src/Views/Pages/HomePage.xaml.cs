@@ -429,17 +429,17 @@ public partial class HomePage : UserControl
                 UpdBar.Value = 0;
                 UpdProgressPct.Text = "0%";
 
-                void pb(double pct) => Dispatcher.BeginInvoke(new Action(() =>
+                void ShowProgress(double pct) => Dispatcher.BeginInvoke(new Action(() =>
                 {
                     UpdBar.Value = pct;
                     UpdProgressPct.Text = $"{pct:0}%";
                 }));
-                _updates.DownloadProgress += pb;
+                _updates.DownloadProgress += ShowProgress;
 
                 var path = await _updates.DownloadAsync(_release);
                 _installerPath = path;
 
-                _updates.DownloadProgress -= pb;
+                _updates.DownloadProgress -= ShowProgress;
                 UpdButton.IsEnabled = true;
 
                 if (path == null)

@@ -89,8 +89,8 @@ public partial class MyOverlaysPage : UserControl
     // downloads of the same overlay collapse into one card.
     private static string GroupKey(string name)
     {
-        var nJob = Regex.Replace(name.ToLowerInvariant(), @"\(\d+\)|\bcopy\b|\bv\d+\b", " ");
-        return Regex.Replace(nJob, @"[^\p{L}\p{N}]+", "");
+        var stripped = Regex.Replace(name.ToLowerInvariant(), @"\(\d+\)|\bcopy\b|\bv\d+\b", " ");
+        return Regex.Replace(stripped, @"[^\p{L}\p{N}]+", "");
     }
 
     private async Task LoadWebThumbsAsync()
