@@ -34,8 +34,7 @@ public partial class DetectedGamesPage : System.Windows.Controls.UserControl
         ScanButtonText.Text = _localization.T("Scanning...");
         try
         {
-            var games = await _detector.ScanAsync();
-            ShowGames(games);
+            ShowGames(await _detector.ScanAsync());
         }
         catch
         {

@@ -135,8 +135,7 @@ public partial class MyOverlaysPage : UserControl
 
         var filtered = _all.Where(item => string.IsNullOrWhiteSpace(q) || item.Name.Contains(q, StringComparison.OrdinalIgnoreCase)).ToList();
 
-        var empty = filtered.Count == 0;
-        EmptyBox.Visibility = empty ? Visibility.Visible : Visibility.Collapsed;
+        EmptyBox.Visibility = filtered.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         EmptyTitle.Text = _all.Count == 0
             ? "No overlays installed yet"
             : $"Nothing matches \"{q}\".";
