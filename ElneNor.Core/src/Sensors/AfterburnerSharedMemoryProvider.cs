@@ -68,7 +68,7 @@ public sealed class AfterburnerSharedMemoryProvider : ISensorProvider, IInterval
             {
                 // Steps by the header's entry size, not MinEntrySize, so larger entries still line
                 // up. Fields are read at fixed offsets inside each entry.
-                long off = headerSize + (long)i * entrySize;
+                long off = headerSize + i * entrySize;
                 // Stops at the first entry that would run past the view instead of letting the
                 // accessor throw.
                 if (off + entrySize > cap) break;
